@@ -7,12 +7,123 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.IO;
+using System.Security.Principal;
 using ColumbiaToolbox;
 
 namespace Print1
 {
     public partial class Form1 : Form
     {
+        const int MAX_SOLENOID = 13;    /* textSolenoid00 to textSolenoid12 */
+        const int PJL_DELAY = 333;      /* 333 ms, as RawPrinterHelper waits */
+
+        string szPrinterName = "";
+        bool haveSolenoidValues = false;
+        bool bSolenoidChanged = false;
+        bool haveServiceVariables = false;
+        bool haveAdminRight = false;
+        int iNetworkUp = 0;
+        int iNetworkDHCP = 1;
+
+        public Form1()
+        {
+            InitializeComponent();
+            haveAdminRight = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+        }
+
+        /// <summary>
+        /// fills the printer list with the spooler's printers and chooses the first.
+        /// </summary>
+        void initPrintersComboBox()
+        {
+            uint cbNeeded, cReturned;
+            comboPrinters.Items.Clear();
+            RawPrinterHelper.EnumPrinters(RawPrinterHelper.PRINTER_ENUM_LOCAL | RawPrinterHelper.PRINTER_ENUM_CONNECTIONS, null, 4, IntPtr.Zero, 0, out cbNeeded, out cReturned);
+            IntPtr pPrinters = Marshal.AllocHGlobal((int)cbNeeded);
+            if (RawPrinterHelper.EnumPrinters(RawPrinterHelper.PRINTER_ENUM_LOCAL | RawPrinterHelper.PRINTER_ENUM_CONNECTIONS, null, 4, pPrinters, cbNeeded, out cbNeeded, out cReturned))
+            {
+                int size = Marshal.SizeOf(typeof(RawPrinterHelper.PRINTER_INFO_4));
+                for (int i = 0; i < cReturned; i++)
+                {
+                    RawPrinterHelper.PRINTER_INFO_4 info = (RawPrinterHelper.PRINTER_INFO_4)Marshal.PtrToStructure(pPrinters + i * size, typeof(RawPrinterHelper.PRINTER_INFO_4));
+                    comboPrinters.Items.Add(info.pPrinterName);
+                }
+            }
+            Marshal.FreeHGlobal(pPrinters);
+            if (comboPrinters.Items.Count > 0)
+            {
+                comboPrinters.SelectedIndex = 0;
+            }
+        }
+
+        /// <summary>
+        /// the chosen printer is the one the program talks to; shows its version info.
+        /// </summary>
+        void comboPrinters_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            szPrinterName = comboPrinters.Text;
+            parseVersionInfo(RawPrinterHelper.GetResponseFromPrinter(szPrinterName, "\x1B%-12345X@PJL INFO VERSION\r\n"));
+        }
+
+        /// <summary>
+        /// reads the solenoid timings, back base force and alignment into their boxes.
+        /// </summary>
+        void getSolenoidValues3()
+        {
+            parseSolenoidValues(DINQUIRE("SOLENOID"));
+            textBackBaseForce.Text = DINQUIRE("BACKBASEFORCE");
+            textAlignment.Text = DINQUIRE("ALIGNMENT");
+            haveSolenoidValues = true;
+        }
+
+        /// <summary>
+        /// writes the changed solenoid timings, the back base force and the alignment.
+        /// </summary>
+        void buttonApply_Click(object sender, EventArgs e)
+        {
+            string command = "";
+            if (bSolenoidChanged)
+            {
+                string timings = "";
+                for (int i = 0; i < MAX_SOLENOID; i++)
+                {
+                    timings += (i == 0 ? "" : " ") + tabMedia.Controls["textSolenoid" + i.ToString("00")].Text;
+                }
+                command = "\x1B%-12345X@PJL DEFAULT SOLENOID=\"" + timings + "\"\r\n";
+            }
+            command += "\x1B%-12345X@PJL DEFAULT BACKBASEFORCE=" + textBackBaseForce.Text + "\r\n";
+            command += "\x1B%-12345X@PJL DEFAULT ALIGNMENT=" + textAlignment.Text + "\r\n";
+            RawPrinterHelper.SendStringToPrinter(szPrinterName, command);
+            bSolenoidChanged = false;
+            buttonApply.Enabled = false;
+        }
+
+        /// <summary>
+        /// "Get" reads the serial number; "Update" writes the box and reads it back.
+        /// </summary>
+        void buttonUpdateSerialNumber_Click(object sender, EventArgs e)
+        {
+            if (buttonUpdateSerialNumber.Text == "Update")
+            {
+                string command = "\x1B%-12345X@PJL DEFAULT SERIALNUMBER=" + textSerialNumber.Text + "\r\n";
+                RawPrinterHelper.SendStringToPrinter(szPrinterName, command);
+            }
+            textSerialNumber.Text = DINQUIRE("SERIALNUMBER");
+            if (textSerialNumber.Text.Length > 0 && haveAdminRight)
+            {
+                buttonUpdateSerialNumber.Text = "Update";
+                buttonResetSerialNumber.Enabled = true;
+            }
+        }
+
+        /// <summary>
+        /// puts the printer's stored serial number back in the box.
+        /// </summary>
+        void buttonResetSerialNumber_Click(object sender, EventArgs e)
+        {
+            textSerialNumber.Text = DINQUIRE("SERIALNUMBER");
+        }
+
         /// <summary>
         /// parses version info packet for the various info fields.
         /// </summary>
@@ -96,14 +207,22 @@ namespace Print1
                 textSolenoid12
             };
             string[] vectorInfo = s.Split('@');
+            int count = 0;
             for (int ii = 0; ii < vectorInfo.Length; ii++)
             {
                 string[] lines = vectorInfo[ii].Split('\r', '\n', ' ');
-                // Only the first '@' section is split, and the result is not used. The method
-                // always returns 0.
+                // The numbers of the first '@' section fill the boxes in order; the method
+                // returns how many it set.
+                foreach (string value in lines)
+                {
+                    if (value.Length > 0 && count < MAX_SOLENOID)
+                    {
+                        v0[count++].Text = value;
+                    }
+                }
                 break;  /* Only interested in first entry */
             }
-            return 0;
+            return count;
 
         }
 

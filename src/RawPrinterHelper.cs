@@ -25,6 +25,8 @@ namespace Print1
 		public const int ERROR_NO_DATA = 232;
 		public const int ERROR_SUCCESS = 0;
 		public const int ERROR_INVALID_DATA = 13;
+		public const uint PRINTER_ENUM_LOCAL = 0x00000002;
+		public const uint PRINTER_ENUM_CONNECTIONS = 0x00000004;
 
 		///
 		/// Import of native WIN32 Dll's. Hierfür wird System.Runtime.InteropServices benötigt.
@@ -72,6 +74,10 @@ namespace Print1
 		/// GetPrinter:
 		[DllImport("winspool.Drv", EntryPoint = "GetPrinterW", SetLastError = true, ExactSpelling = true, CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
 		public static extern bool GetPrinter(IntPtr hPrinter, uint dwLevel, byte[] pPrinter, uint dwBuf, out uint dwNeeded);
+
+		/// EnumPrinters:
+		[DllImport("winspool.Drv", EntryPoint = "EnumPrintersW", SetLastError = true, ExactSpelling = true, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
+		public static extern bool EnumPrinters(uint Flags, string Name, uint Level, IntPtr pPrinterEnum, uint cbBuf, out uint pcbNeeded, out uint pcReturned);
 
 		[DllImport("winspool.drv")]
 		private static extern bool GetPrinterDriverDirectory(StringBuilder pName, StringBuilder pEnv, int Level, [Out] StringBuilder outPath, int bufferSize, ref int Bytes);
@@ -140,6 +146,14 @@ namespace Print1
 			public uint Status;
 			public uint cJobs;
 			public uint AveragePPM;
+		}
+
+		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+		public struct PRINTER_INFO_4
+		{
+			public string pPrinterName;
+			public string pServerName;
+			public uint Attributes;
 		}
 
 		/// DllExportParseTable
