@@ -61,30 +61,34 @@ namespace Print1.Tests
                 .Invoke(control, new object[] { EventArgs.Empty });
         }
 
-        /* answers the next file or folder dialog as a user would: types the path (quoted names for several) and presses its button */
-        public static void Answer(string path)
+        /* answers the next dialogs in turn as a user would: types each path (quoted names for several) or picks
+           the folder, and presses the dialog's button; a message box is just confirmed. Dispose stops it. */
+        public static Timer Answer(params string[] paths)
         {
+            int answered = 0;
             Timer timer = new Timer { Interval = 300 };
             timer.Tick += delegate
             {
                 Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !(f is Form1));
-                if (dialog == null)
+                if (dialog == null || !dialog.Visible)
                 {
                     return;
                 }
-                timer.Stop();
-                FolderBrowserDialog folder = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog) as FolderBrowserDialog;
+                FieldInfo owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance);
+                FolderBrowserDialog folder = owner == null ? null : owner.GetValue(dialog) as FolderBrowserDialog;
+                string path = answered < paths.Length ? paths[answered++] : null;
                 if (folder != null)
                 {
                     folder.SelectedPath = path;     /* the folder chosen in its tree */
                 }
-                else
+                else if (path != null)
                 {
                     All(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle != ComboBoxStyle.DropDownList).Text = path;
                 }
                 All(dialog).OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save" || b.Text == "OK").PerformClick();
             };
             timer.Start();
+            return timer;
         }
 
         static Control[] All(Control control)
