@@ -821,7 +821,7 @@ namespace Print1
             if (DialogResult.OK == folderDlg.ShowDialog()) 
             {
                dir = folderDlg.SelectedPath;
-               string[] words = dir.Split('\\');
+               string[] words = dir.Split('\\', '/');
                string language = words[words.Length - 1];
                // The chosen folder's last name becomes the LANGUAGE value and part of every
                // download path. It must be exactly five characters with '_' in the middle,

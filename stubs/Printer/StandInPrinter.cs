@@ -266,9 +266,10 @@ namespace StandIn
             s.Send(Encoding.ASCII.GetBytes(reply));
         }
 
+        /* the card path a request names: its first quoted text (NAME="..." or TEMPFILE="...") */
         static string Name(string argument)
         {
-            return Regex.Match(argument, "NAME\\s*=\\s*\"([^\"]*)\"").Groups[1].Value;
+            return Regex.Match(argument, "\"([^\"]*)\"").Groups[1].Value;
         }
 
         /* the card path a:/x/y as a path under the card's folder */
