@@ -1055,8 +1055,7 @@ namespace Print1
         {
             string dir = FilesGetDir();
             // The listing always starts at a:/RenreVo/, whatever folder is set. Entries of type 1
-            // become top-level tree nodes and type 2 go into the list view. The list view is not
-            // cleared here.
+            // become top-level tree nodes and type 2 go into the list view. Both are cleared first.
             string szLong = "@PJL FSDIRLIST NAME=\"a:/RenreVo/\"\r\n";
             string szUSTATUS = "\x1B%-12345X@PJL USTATUSOFF\n";
             string sz = szUSTATUS + szLong;
@@ -1068,6 +1067,7 @@ namespace Print1
             SDCardFile file = new SDCardFile();
 
             treeView1.Nodes.Clear();
+            listView1.Items.Clear();
 
             if (result.Length > 0)
             {
