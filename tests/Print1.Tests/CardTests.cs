@@ -25,6 +25,7 @@ namespace Print1.Tests
             {
                 form.Get<TabControl>("tabControl1").SelectedTab = form.Get<TabPage>("tabSDCARD");
                 form.Raise("tabSDCARD", "Enter");
+                form.Raise("tabSDCARD", "Leave");
                 form.Raise("tabSDCARD", "Enter");
                 TreeView tree = form.Get<TreeView>("treeView1");
                 Assert.Equal(new[] { "Audio", "Browse", "firmware" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
