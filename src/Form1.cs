@@ -567,9 +567,9 @@ namespace Print1
                     }
                     else
                     {
-                        temp = temp[0].Split(' ');
-                        // Takes the third space-separated word of the echo reply. This throws if
-                        // the reply has fewer words.
+                        temp = temp[0].Split(' ', '\r', '\n');
+                        // Takes the third space-separated word of the echo reply, without its line
+                        // end. This throws if the reply has fewer words.
                         textBox2.Text = temp[2];
                         break;
                     }
@@ -593,7 +593,7 @@ namespace Print1
         void buttonPrintFile_Click(object sender, EventArgs e)
         {
             string command;
-            string file = comboFileSelection.GetItemText(comboFileSelection.SelectedItem);
+            string file = Convert.ToString(comboFileSelection.SelectedItem);   /* "" when nothing is chosen */
             if (file != "")
             {
                 // The file path is the current card folder followed by the selected file name.

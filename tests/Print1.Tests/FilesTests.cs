@@ -25,6 +25,8 @@ namespace Print1.Tests
             {
                 form.Raise("tabFiles", "Enter");
                 Assert.Equal(Harness.Printer.Variables["LANGUAGE"], form.Text("textLanguage"));
+                int mark = Harness.Output.Length;
+                form.Raise("buttonPrintFile");      /* nothing chosen yet: nothing printed */
 
                 form.Raise("buttonFSDirList");
                 Assert.Contains("page.brf TYPE=FILE SIZE=100000\r\n", form.Text("textSD_Files"));
@@ -32,7 +34,6 @@ namespace Print1.Tests
                 ComboBox files = form.Get<ComboBox>("comboFileSelection");
                 files.SelectedItem = "page.brf";
 
-                int mark = Harness.Output.Length;
                 form.Raise("buttonPrintFile");
                 Assert.Equal("printed card file a:/RenreVo/page.brf (100000 bytes)", Harness.Output.Substring(mark).Trim());
 

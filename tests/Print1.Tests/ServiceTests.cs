@@ -80,7 +80,7 @@ namespace Print1.Tests
             {
                 form.Get<TextBox>("textBox1").Text = "hello";
                 form.Raise("buttonEcho");
-                Assert.Equal("hello", form.Text("textBox2").Trim());
+                Assert.Equal("hello", form.Text("textBox2"));
                 int mark = Harness.Output.Length;
                 form.Raise("buttonTestPage1");
                 form.Raise("buttonLifeTest");
