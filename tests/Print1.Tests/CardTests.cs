@@ -19,7 +19,7 @@ namespace Print1.Tests
             Directory.CreateDirectory(Harness.Card("a:/RenreVo/Browse/Empty"));
             File.WriteAllText(Harness.Card("a:/RenreVo/top.brf"), "top");
             File.WriteAllText(Harness.Card("a:/RenreVo/Browse/inner.brf"), "inner");
-            string pc = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".brf");
+            string pc = Path.Combine(Harness.Temp(), "pc.brf");
             File.WriteAllText(pc, "from the pc");
             using (Form1 form = Harness.Open())
             {

@@ -9,13 +9,6 @@ namespace Print1.Tests
 {
     public class FilesTests
     {
-        static string Temp()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         [Fact]
         public void CardFilesAreListedPrintedUploadedAndDeleted()
         {
@@ -37,7 +30,7 @@ namespace Print1.Tests
                 form.Raise("buttonPrintFile");
                 Assert.Equal("printed card file a:/RenreVo/page.brf (100000 bytes)", Harness.Output.Substring(mark).Trim());
 
-                string saved = Path.Combine(Temp(), "saved.brf");
+                string saved = Path.Combine(Harness.Temp(), "saved.brf");
                 using (Harness.Answer(saved))
                 {
                     form.Raise("buttonUpload");
@@ -64,7 +57,7 @@ namespace Print1.Tests
         [Fact]
         public void PickedFilesAreCopiedToTheCardFolder()
         {
-            string folder = Temp();
+            string folder = Harness.Temp();
             File.WriteAllText(Path.Combine(folder, "one.brf"), "first\r\n");
             File.WriteAllBytes(Path.Combine(folder, "two.bin"), new byte[] { 0, 10, 12, 13, 27, 255 });
             using (Form1 form = Harness.Open())
@@ -106,11 +99,11 @@ namespace Print1.Tests
         [Fact]
         public void AudioFolderBecomesOnePackage()
         {
-            string folder = Path.Combine(Temp(), "en_US");
+            string folder = Path.Combine(Harness.Temp(), "en_US");
             Directory.CreateDirectory(Path.Combine(folder, "25000"));
             File.WriteAllBytes(Path.Combine(folder, "a.wav"), Wave(50000, 1000));
             File.WriteAllBytes(Path.Combine(folder, "b.wav"), Wave(44100, 441));
-            string package = Path.Combine(Temp(), "en_US.pjl");
+            string package = Path.Combine(Harness.Temp(), "en_US.pjl");
             using (Form1 form = Harness.Open())
             using (Harness.Answer(folder, package))
             {
@@ -141,10 +134,10 @@ namespace Print1.Tests
         [Fact]
         public void AudioFolderNotNamedLikeALanguageBuildsNothing()
         {
-            string folder = Path.Combine(Temp(), "sounds");
+            string folder = Path.Combine(Harness.Temp(), "sounds");
             Directory.CreateDirectory(folder);
             File.WriteAllBytes(Path.Combine(folder, "a.wav"), Wave(50000, 100));
-            string package = Path.Combine(Temp(), "sounds.pjl");
+            string package = Path.Combine(Harness.Temp(), "sounds.pjl");
             using (Form1 form = Harness.Open())
             using (Harness.Answer(folder, package))
             {

@@ -17,8 +17,7 @@ namespace Print1.Tests
 
         static Harness()
         {
-            string card = Path.Combine(Path.GetTempPath(), "print1-card-" + Guid.NewGuid().ToString("N"));
-            Printer = new StandInPrinter(int.Parse(Environment.GetEnvironmentVariable("PRINT1_PRINTER_PORT")), card,
+            Printer = new StandInPrinter(int.Parse(Environment.GetEnvironmentVariable("PRINT1_PRINTER_PORT")), Temp(),
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "printer.txt"), TextWriter.Synchronized(output));
             Printer.Start();
         }
@@ -27,6 +26,14 @@ namespace Print1.Tests
         public static string Output
         {
             get { return output.ToString(); }
+        }
+
+        /* a new empty folder */
+        public static string Temp()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
         }
 
         /* the card file a:/path as a file on disk */

@@ -91,8 +91,7 @@ namespace Print1.Tests
         [Fact]
         public void FirmwareFilesGoToTheCardThenTheUpdateRuns()
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            string folder = Harness.Temp();
             string start = Environment.CurrentDirectory;
             Environment.CurrentDirectory = folder;
             try
