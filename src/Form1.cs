@@ -37,10 +37,11 @@ namespace Print1
         void initPrintersComboBox()
         {
             uint cbNeeded, cReturned;
+            uint flags = RawPrinterHelper.PRINTER_ENUM_LOCAL | RawPrinterHelper.PRINTER_ENUM_CONNECTIONS;
             comboPrinters.Items.Clear();
-            RawPrinterHelper.EnumPrinters(RawPrinterHelper.PRINTER_ENUM_LOCAL | RawPrinterHelper.PRINTER_ENUM_CONNECTIONS, null, 4, IntPtr.Zero, 0, out cbNeeded, out cReturned);
+            RawPrinterHelper.EnumPrinters(flags, null, 4, IntPtr.Zero, 0, out cbNeeded, out cReturned);
             IntPtr pPrinters = Marshal.AllocHGlobal((int)cbNeeded);
-            if (RawPrinterHelper.EnumPrinters(RawPrinterHelper.PRINTER_ENUM_LOCAL | RawPrinterHelper.PRINTER_ENUM_CONNECTIONS, null, 4, pPrinters, cbNeeded, out cbNeeded, out cReturned))
+            if (RawPrinterHelper.EnumPrinters(flags, null, 4, pPrinters, cbNeeded, out cbNeeded, out cReturned))
             {
                 int size = Marshal.SizeOf(typeof(RawPrinterHelper.PRINTER_INFO_4));
                 for (int i = 0; i < cReturned; i++)
