@@ -26,7 +26,9 @@ gcc -shared -fPIC -O2 -o "$bin/libwinspool.Drv.so" "$top/stubs/winspool.c"
 
 if [ "$mode" = test ]; then
     dotnet build "$top/tests/Print1.Tests" -nologo -v q
-    exec dotnet test "$top/tests/Print1.Tests" --no-build
+    # the tests get a home of their own, so Mono's dialogs start with no settings that an earlier run or the user left
+    rm -rf "$bin/home" && mkdir "$bin/home"
+    DOTNET_CLI_HOME=${DOTNET_CLI_HOME:-$HOME} HOME=$bin/home exec dotnet test "$top/tests/Print1.Tests" --no-build
 fi
 dotnet build "$top/src" -nologo -v q
 dotnet build "$top/stubs/Printer" -nologo -v q
