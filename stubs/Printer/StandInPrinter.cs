@@ -245,9 +245,8 @@ namespace StandIn
                 case "EOJ":
                     if (job != null)
                     {
-                        string[] pages = job.ToString().Split('\f');
-                        int count = pages.Count(page => page.Trim().Length > 0);
-                        output.WriteLine("printed job MEDIATYPE=" + jobMediaType + " PAGES=" + count + " CELLS=" + string.Join(",", pages.Where(page => page.Trim().Length > 0).Select(page => page.Count(c => c != ' ' && c != '\n'))));
+                        string[] pages = job.ToString().Split('\f').Where(page => page.Trim().Length > 0).ToArray();
+                        output.WriteLine("printed job MEDIATYPE=" + jobMediaType + " PAGES=" + pages.Length + " CELLS=" + string.Join(",", pages.Select(page => page.Count(c => c != ' ' && c != '\n'))));
                         job = null;
                     }
                     break;
