@@ -839,10 +839,10 @@ namespace Print1
                    iSubTotal += f.Length;
                }
                // The buffer holds twice the raw total of all wav bytes plus 256 bytes per file for
-               // the download headers, on top of the opening and closing command text. It holds
-               // only as long as each converted sound is at most twice its source size and each
-               // header fits in its share.
-               byte[] sendBuffer = new byte[2 * iSubTotal + (sounds.Length * 256)];
+               // the download headers and 256 more for the opening and closing command text. It
+               // holds only as long as each converted sound is at most twice its source size and
+               // each header fits in its share.
+               byte[] sendBuffer = new byte[2 * iSubTotal + ((sounds.Length + 1) * 256)];
                char[] chars;
                int iBufferPosition = 0;
                // The package starts with a beep and sets LANGUAGE to the folder name before any
@@ -860,8 +860,15 @@ namespace Print1
                    FileInfo f = new FileInfo(fname);
                    int length, j;
                    BinaryReader file = new BinaryReader(new FileStream(fname, FileMode.Open));
-                   WaveFormat w = new WaveFormat(file);
-                   file.Close();
+                   WaveFormat w;
+                   try
+                   {
+                       w = new WaveFormat(file);
+                   }
+                   finally
+                   {
+                       file.Close();
+                   }
                    byte[] bytes = w.Convert();
                    // The SIZE field uses the converted length, not the file's size on disk, and
                    // only that many bytes are copied from the converted data.
@@ -983,7 +990,11 @@ namespace Print1
         void buttonSkewCalibration_Click(object sender, EventArgs e)
         {
             string command;
-            double skew = Convert.ToDouble(textBestSkew.Text);
+            double skew;
+            if (!Double.TryParse(textBestSkew.Text, out skew))
+            {
+                return;     /* no best line entered: nothing is stored */
+            }
             int PJLskew = 250;
             // Maps the entered best skew onto the stored SKEW value: 7 gives 250 and each unit
             // away from 7 moves it by 18, so 8 gives 268 and 6 gives 232. The cast truncates
@@ -1070,7 +1081,7 @@ namespace Print1
             treeView1.Nodes.Clear();
             listView1.Items.Clear();
 
-            if (result.Length > 0)
+            if (result.Contains("@PJL FSDIRLIST") && result.Length > 0)
             {
                 file.Set("", 0, 0);
                 string[] SDcarddir = result.Split('\x0c');  /* remove the 0x0c eof flag if present */
@@ -1208,7 +1219,7 @@ namespace Print1
             {
                 result = RawPrinterHelper.GetResponseFromPrinter(szPrinterName, szLong);
             }
-            if (result.Length > 0)
+            if (result.Contains("@PJL FSDIRLIST") && result.Length > 0)
             {
                 file.Set("", 0, 0);
                 string[] SDcarddir = result.Split('\x0c');  /* remove the 0x0c eof flag if present */
@@ -1219,6 +1230,7 @@ namespace Print1
                 temp2 = SDcarddir[0].Substring(q, r).Split('\n');
                 // The file combo is cleared here but not refilled from this listing.
                 comboFileSelection.Items.Clear();
+                node.Nodes.Clear();
                 for (int q1 = 0; q1 < temp2.Length; q1++)
                 {
                     if (temp2[q1].Length > 0)
@@ -1228,7 +1240,7 @@ namespace Print1
                         if (file.GetType() == 1)
                         {
                             treenode = new TreeNode(sznode);
-                            // Subfolders are added under the double-clicked node, and files
+                            // Subfolders replace the double-clicked node's children, and files
                             // replace the list view contents.
                             node.Nodes.Add(treenode);
                         }

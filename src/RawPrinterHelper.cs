@@ -267,7 +267,7 @@ namespace Print1
 		public static Int32 SendFileToPrinter(string szPrinterName, string szFileName)
 		{
 			// Open the file.
-			FileStream fs = new FileStream(szFileName, FileMode.Open);
+			FileStream fs = new FileStream(szFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 			// Create a BinaryReader on the file.
 			BinaryReader br = new BinaryReader(fs);
 			Byte[] bytes;
@@ -469,7 +469,8 @@ namespace Print1
 							cbReturned = (int)pcbReturned;
 							if (pcbReturned > 0)
 							{
-								inBuffer[cbReturned] = 0;
+								if (cbReturned < inBuffer.Length)
+									inBuffer[cbReturned] = 0;
 								break;
 							}
 						}
@@ -495,6 +496,7 @@ namespace Print1
 			string safePath = (filePath ?? "").Replace("\"", "").Replace("\r", "").Replace("\n", "");
 			string cmd = "@PJL FSUPLOAD NAME=\"" + safePath + "\"\r\n";
 			PrinterSocket ps = BeginResponseFromPrinter(szPrinterName, Encoding.ASCII.GetBytes(off), null, out len);
+			if (ps == null) return (null);
 			len = ReadFromPrinter(ps, inBuffer);
 			len = ReadFromPrinter(ps, inBuffer);
 			len = ReadFromPrinter(ps, inBuffer);
@@ -502,6 +504,7 @@ namespace Print1
 
 			byte[] command = Encoding.ASCII.GetBytes(cmd);
 			ps = BeginResponseFromPrinter(szPrinterName, command, null, out len);
+			if (ps == null) return (null);
 			len = 0;
 			int readtimeout = READTIMEOUT;
 			while ((--readtimeout) != 0)
@@ -535,7 +538,7 @@ namespace Print1
 					try
 					{
 						filestart += x.IndexOf("\n") + 1;
-						x = x.Substring(0, filestart);
+						x = x.Substring(0, filestart - i);
 						int t;
 						t = x.IndexOf("SIZE=");
 						if (t > 0)
@@ -596,6 +599,7 @@ namespace Print1
 				readlen -= p;
 			}
 
+			EndResponseFromPrinter(ps);
 			return ret;
 		}
 
@@ -646,7 +650,7 @@ namespace Print1
 					p[t] = (short)szPrinterName[t];
 				}
 
-				err = LoadTable (IntPtr.Zero, p, f, (Int32)0);
+				err = LoadTable (IntPtr.Zero, p, f, (Int32)table);
 				FreeLibrary(ptr);
 			}
 			catch { err = 23; }
@@ -684,7 +688,7 @@ namespace Print1
 			try
 			{
 				string[] d = hostname.Split('.');
-				if (d.Length == 4)
+				if (d.Length == 4 && IPAddress.TryParse(hostname, out addr))
 				{
 					byte[] hostip = new byte[4];
 					Byte.TryParse(d[0], out hostip[0]);
@@ -715,7 +719,7 @@ namespace Print1
 				if (inBuffer != null)
 					result = s.Receive(inBuffer, inBuffer.Length, SocketFlags.None);
 			}
-			catch{ s = null; }
+			catch{ s.Close(); s = null; }
 			return s;
 		}
 
@@ -727,6 +731,8 @@ namespace Print1
 			{
 				try
 				{
+					if (!ps.socket.Poll(PJL_DELAY * 1000, SelectMode.SelectRead))
+						return 0;	/* nothing pending */
 					Int32 t = ps.socket.Receive(inBuffer, inBuffer.Length, SocketFlags.None);
 					return t;
 				}
@@ -802,6 +808,7 @@ namespace Print1
 			string x = splits[1];
 			i = x.IndexOf('=');
 			string t = x.Substring(i+1);
+			type = t.StartsWith("DIR") ? DIR_TYPE : (t.StartsWith("FILE") ? FILE_TYPE : FOO_TYPE);
 			x = splits[2];
 			i = x.IndexOf('=');
 			x = x.Substring(i+1);

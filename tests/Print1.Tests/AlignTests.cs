@@ -57,6 +57,9 @@ namespace Print1.Tests
                 form.Get<TextBox>("textBestSkew").Text = "6";
                 form.Raise("buttonSkewCalibration");
                 Assert.Equal("232", Harness.Printer.Variables["SKEW"]);
+                form.Get<TextBox>("textBestSkew").Text = "";
+                form.Raise("buttonSkewCalibration");    /* no best line entered: nothing stored */
+                Assert.Equal("232", Harness.Printer.Variables["SKEW"]);
                 form.Raise("button3");
                 Assert.Contains("performed SERVICE SKEW\n", Harness.Output.Substring(mark).Replace("\r", ""));
                 Assert.Contains("performed SERVICE SKEWVERIFY", Harness.Output.Substring(mark));

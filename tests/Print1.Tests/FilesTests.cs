@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -36,6 +40,10 @@ namespace Print1.Tests
                     form.Raise("buttonUpload");
                 }
                 Assert.Equal(bytes, File.ReadAllBytes(saved));
+                Assert.Equal(bytes, RawPrinterHelper.ReadFileFromPrinter(form.Text("comboPrinters"), "a:/RenreVo/page.brf"));
+                int port = int.Parse(Environment.GetEnvironmentVariable("PRINT1_PRINTER_PORT"));    /* and no connection is left open */
+                Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(),
+                    c => c.RemoteEndPoint.Port == port && (c.State == TcpState.Established || c.State == TcpState.CloseWait));
 
                 form.Raise("buttonDelete");
                 Assert.False(File.Exists(Harness.Card("a:/RenreVo/page.brf")));
@@ -43,7 +51,7 @@ namespace Print1.Tests
         }
 
         [Fact]
-        public void ListingWithoutAReplyShowsError()
+        public void WithoutAReplyListingShowsErrorAndUploadSavesNothing()
         {
             using (Form1 form = Harness.Open())
             {
@@ -51,7 +59,24 @@ namespace Print1.Tests
                 form.Get<ComboBox>("comboPrinters").SelectedItem = "Gone";   /* not a printer of the spooler's */
                 form.Raise("buttonFSDirList");
                 Assert.Equal("error", form.Text("textSD_Files"));
+                form.Get<ComboBox>("comboFileSelection").Text = "page.brf";
+                form.Raise("buttonUpload");     /* no file read: no save dialog */
             }
+        }
+
+        [Fact]
+        public async Task ReadingANetworkPrinterWithNothingToSendReturnsNothing()
+        {
+            TcpListener printer = new TcpListener(IPAddress.Loopback, 0);
+            printer.Start();
+            using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                socket.Connect(printer.LocalEndpoint);
+                Task<int> read = Task.Run(() => RawPrinterHelper.ReadFromPrinter(new PrinterSocket { bNetwork = true, socket = socket }, new byte[16]));
+                Assert.Same(read, await Task.WhenAny(read, Task.Delay(5000)));
+                Assert.Equal(0, await read);
+            }
+            printer.Stop();
         }
 
         [Fact]

@@ -107,7 +107,10 @@ namespace Print1.Tests
                     Assert.Equal("", Harness.Output.Substring(mark));
 
                     File.WriteAllBytes("AT32UC3A.srec", Enumerable.Range(0, 70000).Select(i => (byte)(i * 7)).ToArray());
-                    form.Raise("buttonUpdateFirmware");
+                    using (new FileStream("STM8L.srec", FileMode.Open, FileAccess.Write, FileShare.Read))     /* still open in an editor */
+                    {
+                        form.Raise("buttonUpdateFirmware");
+                    }
                     Assert.Equal(File.ReadAllBytes("STM8L.srec"), File.ReadAllBytes(Harness.Card("a:/RenreVo/firmware/STM8L.srec")));
                     Assert.Equal(File.ReadAllBytes("AT32UC3A.srec"), File.ReadAllBytes(Harness.Card("a:/RenreVo/firmware/AT32UC3A.srec")));
                     Assert.Equal("performed SERVICE FIRMWARE", Harness.Output.Substring(mark).Trim());
