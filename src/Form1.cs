@@ -859,7 +859,7 @@ namespace Print1
                {
                    FileInfo f = new FileInfo(fname);
                    int length, j;
-                   BinaryReader file = new BinaryReader(new FileStream(fname, FileMode.Open));
+                   BinaryReader file = new BinaryReader(new FileStream(fname, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                    WaveFormat w;
                    try
                    {
@@ -935,7 +935,7 @@ namespace Print1
 
                     System.Text.Encoding.ASCII.GetBytes(command).CopyTo(sendBuffer, 0);
 
-                    FileStream fileStream = new FileStream(fname, FileMode.Open);
+                    FileStream fileStream = new FileStream(fname, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     BinaryReader file = new BinaryReader(fileStream);
                     // BinaryReader.Read can return fewer bytes than asked for; the count is not
                     // checked, so any bytes it leaves unread stay zero.
@@ -1278,7 +1278,7 @@ namespace Print1
                 {
                     command = "\x1B%-12345X@PJL FSDOWNLOAD SIZE=" + string.Format("{0}", length) + " NAME=\"" + temp + fInfo.Name + "\"\r\n";
 
-                    FileStream fileStream = new FileStream(f.FileName, FileMode.Open);
+                    FileStream fileStream = new FileStream(f.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     BinaryReader file = new BinaryReader(fileStream);
 
                     // The buffer holds the header, the file bytes and one trailing byte.

@@ -716,7 +716,7 @@ namespace Print1
 				if (outBuffer != null)
 					s.Send(outBuffer);
 				Console.WriteLine("Socket connected to {0}", s.RemoteEndPoint.ToString());
-				if (inBuffer != null)
+				if (inBuffer != null && s.Poll(READTIMEOUT * 1000000, SelectMode.SelectRead))	/* no reply in READTIMEOUT: none */
 					result = s.Receive(inBuffer, inBuffer.Length, SocketFlags.None);
 			}
 			catch{ s.Close(); s = null; }

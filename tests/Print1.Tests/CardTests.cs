@@ -36,6 +36,7 @@ namespace Print1.Tests
                 Assert.Equal(new[] { "inner.brf" }, Listed(form));
                 Assert.Equal("Empty", tree.Nodes[1].Nodes[0].Text);
 
+                using (new FileStream(pc, FileMode.Open, FileAccess.Write, FileShare.Read))     /* still open in an editor */
                 using (Harness.Answer(pc))
                 {
                     form.Raise("buttonCopyTo");

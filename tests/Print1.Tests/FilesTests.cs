@@ -88,6 +88,7 @@ namespace Print1.Tests
             using (Form1 form = Harness.Open())
             {
                 form.Get<TextBox>("textSD_Dir").Text = "a:/RenreVo/firmware";
+                using (new FileStream(Path.Combine(folder, "one.brf"), FileMode.Open, FileAccess.Write, FileShare.Read))     /* still open in an editor */
                 using (Harness.Answer("\"" + Path.Combine(folder, "one.brf") + "\" \"" + Path.Combine(folder, "two.bin") + "\""))
                 {
                     form.Raise("buttonCopy");
@@ -130,6 +131,7 @@ namespace Print1.Tests
             File.WriteAllBytes(Path.Combine(folder, "b.wav"), Wave(44100, 441));
             string package = Path.Combine(Harness.Temp(), "en_US.pjl");
             using (Form1 form = Harness.Open())
+            using (new FileStream(Path.Combine(folder, "a.wav"), FileMode.Open, FileAccess.Write, FileShare.Read))     /* still open in an editor */
             using (Harness.Answer(folder, package))
             {
                 form.Raise("buttonAudio");
