@@ -1098,12 +1098,12 @@ namespace Print1
                         {
                             string temp = temp2[q1];
                             sznode = file.Set(temp);
-                            if (file.GetType() == 1)
+                            if (file.GetFileType() == SDCardFile.DIR_TYPE)
                             {
                                 treenode = new TreeNode(sznode);
                                 treeView1.Nodes.Add(treenode);
                             }
-                            else if (file.GetType() == 2)
+                            else if (file.GetFileType() == SDCardFile.FILE_TYPE)
                             {
                                 listView1.Items.Add(sznode);
                             }
@@ -1237,14 +1237,14 @@ namespace Print1
                     {
                         string temp1 = temp2[q1];
                         sznode = file.Set(temp1);
-                        if (file.GetType() == 1)
+                        if (file.GetFileType() == SDCardFile.DIR_TYPE)
                         {
                             treenode = new TreeNode(sznode);
                             // Subfolders replace the double-clicked node's children, and files
                             // replace the list view contents.
                             node.Nodes.Add(treenode);
                         }
-                        else if (file.GetType() == 2)
+                        else if (file.GetFileType() == SDCardFile.FILE_TYPE)
                         {
                             listView1.Items.Add(sznode);
                         }

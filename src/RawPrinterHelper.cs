@@ -786,9 +786,9 @@ namespace Print1
 	internal class SDCardFile
 	{
 		private string name;
-		private int DIR_TYPE = 1;
-		private int FILE_TYPE = 2;
-		private int FOO_TYPE = 0;
+		public const int DIR_TYPE = 1;
+		public const int FILE_TYPE = 2;
+		public const int FOO_TYPE = 0;
 		private int type;
 		private int size;
 
@@ -859,7 +859,7 @@ namespace Print1
 			return name;
 		}
 
-		public int GetType()
+		public int GetFileType()
 		{
 			return type;
 		}
