@@ -202,7 +202,7 @@ namespace Print1
 					IntPtr pWho = Marshal.AllocCoTaskMem((int)dwNeeded);
 					Marshal.Copy(myPrinter, 0, pWho, (int)dwNeeded);
 					who = (PRINTER_INFO_2)Marshal.PtrToStructure(pWho, who.GetType());
-					uint attributes = (uint)who.Attributes;
+					uint attributes = who.Attributes;
 					Marshal.FreeCoTaskMem(pWho);
 
 					if ((attributes & PRINTER_ATTRIBUTE_WORK_OFFLINE) == PRINTER_ATTRIBUTE_WORK_OFFLINE)
@@ -221,7 +221,7 @@ namespace Print1
 					if (StartDocPrinter(hPrinter, 1, di))
 					{
 						// Write your bytes.
-						if (!WritePrinter(hPrinter, pBytes, (Int32)dwCount, out dwWritten))
+						if (!WritePrinter(hPrinter, pBytes, dwCount, out dwWritten))
 						{
 							err = Marshal.GetLastWin32Error();
 						}
@@ -447,7 +447,7 @@ namespace Print1
 					{
 						Int32 dwWritten;
 						IntPtr pUnmanagedBytes = Marshal.AllocHGlobal(outBuffer.Length);
-						Marshal.Copy(outBuffer, 0, pUnmanagedBytes, (Int32)outBuffer.Length);
+						Marshal.Copy(outBuffer, 0, pUnmanagedBytes, outBuffer.Length);
 						WritePrinter(hPrinter, pUnmanagedBytes, outBuffer.Length, out dwWritten);
 						Marshal.FreeHGlobal(pUnmanagedBytes);
 						EndDocPrinter(hPrinter);
@@ -459,7 +459,7 @@ namespace Print1
 					while ((--count) > 0)
 					{
 						uint type = REG_BINARY;
-						uint result = SetPrinterData(hPrinter, BIDI_ACTION_GET, type, inBuffer, (uint)0);
+						uint result = SetPrinterData(hPrinter, BIDI_ACTION_GET, type, inBuffer, 0);
 						System.Threading.Thread.Sleep(PJL_DELAY);
 						if(result == 0)
 						{
@@ -529,21 +529,21 @@ namespace Print1
 				if (i >= 0)
 				{
 					filestart = i;
-					string x = str.Substring(i);
-					if (x.Contains("FILEERR"))
+					string header = str.Substring(i);
+					if (header.Contains("FILEERR"))
 					{
 						EndResponseFromPrinter(ps);
 						return null;
 					}
 					try
 					{
-						filestart += x.IndexOf("\n") + 1;
-						x = x.Substring(0, filestart - i);
+						filestart += header.IndexOf("\n") + 1;
+						header = header.Substring(0, filestart - i);
 						int t;
-						t = x.IndexOf("SIZE=");
+						t = header.IndexOf("SIZE=");
 						if (t > 0)
 						{
-							filesize = Convert.ToInt32(x.Substring(t).Split(' ')[0].Split('=')[1]);
+							filesize = Convert.ToInt32(header.Substring(t).Split(' ')[0].Split('=')[1]);
 							break;
 						}
 					}
@@ -562,7 +562,7 @@ namespace Print1
 			}
 
 			Int32 readlen = filesize;
-			Int32 x2 = 0;
+			Int32 filepos = 0;
 			ret = new byte[filesize];
 			if (len > filestart)
 			{
@@ -571,7 +571,7 @@ namespace Print1
 					p = filesize;
 				for (int i = 0; i < p; i++)
 				{
-					ret[x2++] = inBuffer[filestart++];
+					ret[filepos++] = inBuffer[filestart++];
 				}
 
 				readlen -= p;
@@ -594,7 +594,7 @@ namespace Print1
 
 				for (int i = 0; i < p; i++)
 				{
-					ret[x2++] = inBuffer[i];
+					ret[filepos++] = inBuffer[i];
 				}
 				readlen -= p;
 			}
@@ -650,7 +650,7 @@ namespace Print1
 					p[t] = (short)szPrinterName[t];
 				}
 
-				err = LoadTable (IntPtr.Zero, p, f, (Int32)table);
+				err = LoadTable (IntPtr.Zero, p, f, table);
 				FreeLibrary(ptr);
 			}
 			catch { err = 23; }
@@ -733,8 +733,7 @@ namespace Print1
 				{
 					if (!ps.socket.Poll(PJL_DELAY * 1000, SelectMode.SelectRead))
 						return 0;	/* nothing pending */
-					Int32 t = ps.socket.Receive(inBuffer, inBuffer.Length, SocketFlags.None);
-					return t;
+					return ps.socket.Receive(inBuffer, inBuffer.Length, SocketFlags.None);
 				}
 				catch{}
 				return 0;
