@@ -69,7 +69,7 @@ namespace Print1
         /// <summary>
         /// reads the solenoid timings, back base force and alignment into their boxes.
         /// </summary>
-        void getSolenoidValues3()
+        void getSolenoidValues()
         {
             parseSolenoidValues(DINQUIRE("SOLENOID"));
             textBackBaseForce.Text = DINQUIRE("BACKBASEFORCE");
@@ -192,7 +192,7 @@ namespace Print1
         
         int parseSolenoidValues(string s)
         {
-            TextBox[] v0 = new TextBox[] {
+            TextBox[] solenoidBoxes = new TextBox[] {
                 textSolenoid00,
                 textSolenoid01,
                 textSolenoid02,
@@ -218,7 +218,7 @@ namespace Print1
                 {
                     if (value.Length > 0 && count < MAX_SOLENOID)
                     {
-                        v0[count++].Text = value;
+                        solenoidBoxes[count++].Text = value;
                     }
                 }
                 break;  /* Only interested in first entry */
@@ -243,7 +243,7 @@ namespace Print1
 
         void button2_Click(object sender, EventArgs e)
         {
-            getSolenoidValues3();
+            getSolenoidValues();
             buttonApply.Enabled = true;
 
         }
@@ -259,24 +259,24 @@ namespace Print1
             // test.
             for (int retries = MAX_SOLENOID; --retries != 0; )
             {
-                string value_one = RawPrinterHelper.GetResponseFromPrinter(szPrinterName, Escape + dinquire + "\n");
-                if (value_one.Length == 0)
+                string reply = RawPrinterHelper.GetResponseFromPrinter(szPrinterName, Escape + dinquire + "\n");
+                if (reply.Length == 0)
                 {
 
                 }
                 else
                 {
-                    string[] value_two = value_one.Split('\n');
+                    string[] replyLines = reply.Split('\n');
                     // A reply counts only if its first line echoes the request; the value is taken
                     // from the second line.
-                    if (value_two.Length == 0 || !value_two[0].Contains(dinquire))
+                    if (replyLines.Length == 0 || !replyLines[0].Contains(dinquire))
                     {
                     }
                     else
                     {
                         // Throws if the reply has only one line after the split.
-                        value_two[1] = value_two[1].Replace("\r", "").Replace("\x0c", "");
-                        return value_two[1];
+                        replyLines[1] = replyLines[1].Replace("\r", "").Replace("\x0c", "");
+                        return replyLines[1];
                     }
                 }
             }
@@ -295,21 +295,21 @@ namespace Print1
             string inquire = "@PJL INQUIRE " + variable;
             for (int retries = MAX_SOLENOID; --retries != 0; )
             {
-                string value_one = RawPrinterHelper.GetResponseFromPrinter(szPrinterName, Escape + inquire + "\n");
-                if (value_one.Length == 0)
+                string reply = RawPrinterHelper.GetResponseFromPrinter(szPrinterName, Escape + inquire + "\n");
+                if (reply.Length == 0)
                 {
 
                 }
                 else
                 {
-                    string[] value_two = value_one.Split('\n');
-                    if (value_two.Length == 0 || !value_two[0].Contains(inquire))
+                    string[] replyLines = reply.Split('\n');
+                    if (replyLines.Length == 0 || !replyLines[0].Contains(inquire))
                     {
                     }
                     else
                     {
-                        value_two[1] = value_two[1].Replace("\r", "").Replace("\x0c", "");
-                        return value_two[1];
+                        replyLines[1] = replyLines[1].Replace("\r", "").Replace("\x0c", "");
+                        return replyLines[1];
                     }
                 }
             }
@@ -354,12 +354,9 @@ namespace Print1
                 return;
             }
             /* initialize comboVariables with the ColumbiaFirmware object */
-            string szvar = "";
-            int nCountofColumbiaFirmware = ColumbiaFirmware.GetLength();
-            for (int q = 0; q < nCountofColumbiaFirmware; q++)
+            for (int q = 0; q < ColumbiaFirmware.GetLength(); q++)
             {
-                szvar = ColumbiaFirmware.GetString(q);
-                comboVariables.Items.Add(szvar);
+                comboVariables.Items.Add(ColumbiaFirmware.GetString(q));
             }
             /* other service variables */
             if (textSerialNumber.Text.Length == 0)
@@ -384,7 +381,6 @@ namespace Print1
         void comboVariables_SelectedIndexChanged(object sender, EventArgs e)
         {
             int sel = comboVariables.SelectedIndex;
-            string sz = "";
             // Set is enabled only for variables marked settable; every selection change also
             // queries the printer for the variable's current value.
             if (ColumbiaFirmware.GetSettable(sel))
@@ -395,9 +391,7 @@ namespace Print1
             {
                 buttonSet.Enabled = false;
             }
-            sz = ColumbiaFirmware.GetString(sel);
-            string result = DINQUIRE(sz);
-            textValue.Text = result;
+            textValue.Text = DINQUIRE(ColumbiaFirmware.GetString(sel));
         }
 
         /// <summary>
@@ -436,7 +430,7 @@ namespace Print1
             }
             string szVar = ColumbiaFirmware.GetString(sel);
             string command = "";
-            if (!ColumbiaFirmware.GetSettable((sel)))
+            if (!ColumbiaFirmware.GetSettable(sel))
             {
                 return;    /* should never get here */
             }
@@ -482,8 +476,7 @@ namespace Print1
             }
             RawPrinterHelper.SendStringToPrinter(szPrinterName, command);
             // Reads the value back so the box shows what the printer actually stored.
-            string result = DINQUIRE(szVar);
-            textValue.Text = result;
+            textValue.Text = DINQUIRE(szVar);
         }
 
         /// <summary>
@@ -494,7 +487,6 @@ namespace Print1
             string dir = FilesGetDir();
             string szLong = "@PJL FSDIRLIST NAME=\"" + dir + "\"\r\n";
             string szUSTATUS = "\x1B%-12345X@PJL USTATUSOFF\n";
-            string sz = szUSTATUS + szLong;
 
             // USTATUSOFF is sent twice and the replies are discarded before the listing is
             // requested; an empty listing reply is retried once.
@@ -509,30 +501,26 @@ namespace Print1
             if (result.Contains("@PJL FSDIRLIST") && result.Length > 0)
             {
                 // Only the text before the first form feed is kept as the listing.
-                string[] temp1 = result.Split('\x0c');  /* remove the 0x0c eof flag if present */
-                string[] temp2;
-                int q = szLong.Length;
+                string[] SDcarddir = result.Split('\x0c');  /* remove the 0x0c eof flag if present */
                 // The reply is expected to start with an echo of the request, so its first
                 // szLong.Length characters are skipped. Substring throws if the reply is shorter
                 // than that echo.
-                int r = temp1[0].Length - q;
-                temp2 = temp1[0].Substring(q, r).Split('\n');
+                string[] entries = SDcarddir[0].Substring(szLong.Length).Split('\n');
                 string szNames = "";
                 // reset selection
                 comboFileSelection.Items.Clear();
                 SDCardFile file = new SDCardFile();
-                if (temp2.Length > 0)
+                if (entries.Length > 0)
                 {
-                    for (int q1 = 0; q1 < temp2.Length; q1++)
+                    for (int q1 = 0; q1 < entries.Length; q1++)
                     {
-                        if (temp2[q1].Length > 0)
+                        if (entries[q1].Length > 0)
                         {
-                            string temp = file.Set(temp2[q1]);
-                            comboFileSelection.Items.Add(temp);
+                            comboFileSelection.Items.Add(file.Set(entries[q1]));
                             // The selection is set back to the first entry each time an entry is
                             // added, so after the loop the first file is selected.
                             comboFileSelection.SelectedIndex = 0;
-                            szNames = szNames + temp2[q1].Replace("\"", "").Replace("\r","") + "\r\n";
+                            szNames = szNames + entries[q1].Replace("\"", "").Replace("\r","") + "\r\n";
 
                         }
                     }
@@ -552,14 +540,13 @@ namespace Print1
 
         void buttonEcho_Click(object sender, EventArgs e)
         {
-            string result = textBox1.Text;
-            string szEcho = "@PJL ECHO " + result;
+            string szEcho = "@PJL ECHO " + textBox1.Text;
             string sz = "\x1B%-12345X" + szEcho + "\r\n";
             int retries = 5;
             // Makes at most four attempts and stops at the first reply that contains the echo.
             while ((--retries) != 0)
             {
-                result = RawPrinterHelper.GetResponseFromPrinter(szPrinterName, sz);
+                string result = RawPrinterHelper.GetResponseFromPrinter(szPrinterName, sz);
                 if (result.Length > 0)
                 {
                     string[] temp = result.Split('\x0c');
@@ -729,8 +716,8 @@ namespace Print1
             string info_network = "@PJL INFO NETWORK";
             for (int retries = 5; --retries != 0; )
             {
-                string value_one = RawPrinterHelper.GetResponseFromPrinter(szPrinterName, Escape + info_network + "\r\n");
-                if (value_one.Length == 0)
+                string reply = RawPrinterHelper.GetResponseFromPrinter(szPrinterName, Escape + info_network + "\r\n");
+                if (reply.Length == 0)
                 {
 
                 }
@@ -738,17 +725,17 @@ namespace Print1
                 {
                     // The reply is shown only when the parse returns a positive count; otherwise
                     // the loop retries, up to four attempts.
-                    if (ParseNetworkInfo(value_one) > 0)
+                    if (ParseNetworkInfo(reply) > 0)
                     {
-                        string[] value_two = value_one.Split('\n');
-                        if (value_two.Length < 2)
+                        string[] replyLines = reply.Split('\n');
+                        if (replyLines.Length < 2)
                         {
                             textBoxInfoNetwork.Text = "error";
                             break;
                         }
                         else
                         {
-                            textBoxInfoNetwork.Text = value_one.Replace("\n", "\r\n").Replace("\x0c", "");
+                            textBoxInfoNetwork.Text = reply.Replace("\n", "\r\n").Replace("\x0c", "");
                             break;
                         }
                     }
@@ -1065,12 +1052,11 @@ namespace Print1
 
         void tabSDCARD_Enter(object sender, EventArgs e)
         {
-            string dir = FilesGetDir();
+            FilesGetDir();
             // The listing always starts at a:/RenreVo/, whatever folder is set. Entries of type 1
             // become top-level tree nodes and type 2 go into the list view. Both are cleared first.
             string szLong = "@PJL FSDIRLIST NAME=\"a:/RenreVo/\"\r\n";
             string szUSTATUS = "\x1B%-12345X@PJL USTATUSOFF\n";
-            string sz = szUSTATUS + szLong;
 
             string result = RawPrinterHelper.GetResponseFromPrinter(szPrinterName, szUSTATUS);
             result = RawPrinterHelper.GetResponseFromPrinter(szPrinterName, szLong);
@@ -1086,18 +1072,14 @@ namespace Print1
                 file.Set("", 0, 0);
                 string[] SDcarddir = result.Split('\x0c');  /* remove the 0x0c eof flag if present */
                 string sznode;
-                string[] temp2;
-                int q = szLong.Length;
-                int r = SDcarddir[0].Length - q;
-                temp2 = SDcarddir[0].Substring(q, r).Split('\n');
-                if (temp2.Length > 0)
+                string[] entries = SDcarddir[0].Substring(szLong.Length).Split('\n');
+                if (entries.Length > 0)
                 {
-                    for (int q1 = 0; q1 < temp2.Length; q1++)
+                    for (int q1 = 0; q1 < entries.Length; q1++)
                     {
-                        if (temp2[q1].Length > 0)
+                        if (entries[q1].Length > 0)
                         {
-                            string temp = temp2[q1];
-                            sznode = file.Set(temp);
+                            sznode = file.Set(entries[q1]);
                             if (file.GetFileType() == SDCardFile.DIR_TYPE)
                             {
                                 treenode = new TreeNode(sznode);
@@ -1153,9 +1135,7 @@ namespace Print1
 
         void buttonDeleteFile_Click(object sender, EventArgs e)
         {
-            string temp;
-            temp = SDCardGetFile();
-            string command = "\x1B%-12345X@PJL FSDELETE NAME=\"" + temp + "\"\n";
+            string command = "\x1B%-12345X@PJL FSDELETE NAME=\"" + SDCardGetFile() + "\"\n";
             RawPrinterHelper.SendStringToPrinter(szPrinterName, command);
         }
 
@@ -1167,8 +1147,8 @@ namespace Print1
         string SDCardGetPath()
         {
             int level = treeView1.SelectedNode.Level;
-            TreeNode parentNode = treeView1.SelectedNode; ;
-            string path = parentNode.Text + "/"; ;
+            TreeNode parentNode = treeView1.SelectedNode;
+            string path = parentNode.Text + "/";
             for (int q = level; q > 0; q--)
             {
                 parentNode = parentNode.Parent;
@@ -1203,12 +1183,10 @@ namespace Print1
         {
             listView1.Items.Clear();
             TreeNode node = treeView1.SelectedNode;
-            int level = node.Level;
             string path1 = SDCardGetPath();
-            string path = FilesGetDir(); ;
+            FilesGetDir();
             string szLong = "@PJL FSDIRLIST NAME=\"" + path1 + "\"\r\n";
             string szUSTATUS = "\x1B%-12345X@PJL USTATUSOFF\n";
-            string sz = szUSTATUS + szLong;
 
             string result = RawPrinterHelper.GetResponseFromPrinter(szPrinterName, szUSTATUS);
             result = RawPrinterHelper.GetResponseFromPrinter(szPrinterName, szUSTATUS);
@@ -1224,19 +1202,15 @@ namespace Print1
                 file.Set("", 0, 0);
                 string[] SDcarddir = result.Split('\x0c');  /* remove the 0x0c eof flag if present */
                 string sznode;
-                string[] temp2;
-                int q = szLong.Length;
-                int r = SDcarddir[0].Length - q;
-                temp2 = SDcarddir[0].Substring(q, r).Split('\n');
+                string[] entries = SDcarddir[0].Substring(szLong.Length).Split('\n');
                 // The file combo is cleared here but not refilled from this listing.
                 comboFileSelection.Items.Clear();
                 node.Nodes.Clear();
-                for (int q1 = 0; q1 < temp2.Length; q1++)
+                for (int q1 = 0; q1 < entries.Length; q1++)
                 {
-                    if (temp2[q1].Length > 0)
+                    if (entries[q1].Length > 0)
                     {
-                        string temp1 = temp2[q1];
-                        sznode = file.Set(temp1);
+                        sznode = file.Set(entries[q1]);
                         if (file.GetFileType() == SDCardFile.DIR_TYPE)
                         {
                             treenode = new TreeNode(sznode);
@@ -1273,10 +1247,10 @@ namespace Print1
                 string command = "";
                 FileInfo fInfo = new FileInfo(f.FileName);
                 long length = fInfo.Length;
-                string temp = SDCardGetPath();
-                if (temp.Length > 0)
+                string path = SDCardGetPath();
+                if (path.Length > 0)
                 {
-                    command = "\x1B%-12345X@PJL FSDOWNLOAD SIZE=" + string.Format("{0}", length) + " NAME=\"" + temp + fInfo.Name + "\"\r\n";
+                    command = "\x1B%-12345X@PJL FSDOWNLOAD SIZE=" + string.Format("{0}", length) + " NAME=\"" + path + fInfo.Name + "\"\r\n";
 
                     FileStream fileStream = new FileStream(f.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     BinaryReader file = new BinaryReader(fileStream);
@@ -1314,7 +1288,7 @@ namespace Print1
         {
             if (textTearoff.Text != "")
             {
-                string command = "\x1B%-12345X@PJL DEFAULT" + " TEAROFFPOS" + "=" + textTearoff.Text + "\r\n";
+                string command = "\x1B%-12345X@PJL DEFAULT TEAROFFPOS=" + textTearoff.Text + "\r\n";
                 RawPrinterHelper.SendStringToPrinter(szPrinterName, command);
             }
             textTearoff.Text = DINQUIRE("TEAROFFPOS");
