@@ -949,13 +949,13 @@ namespace Print1
             { 
                 return;
             }
-            SaveFileDialog folderDlg = new SaveFileDialog();
-            folderDlg.FileName = file[0];
-            if (DialogResult.OK != folderDlg.ShowDialog(this))
+            SaveFileDialog saveDlg = new SaveFileDialog();
+            saveDlg.FileName = file[0];
+            if (DialogResult.OK != saveDlg.ShowDialog(this))
             {
                 return;
             }
-            FileStream fileStream = new FileStream(folderDlg.FileName, FileMode.Create);
+            FileStream fileStream = new FileStream(saveDlg.FileName, FileMode.Create);
             fileStream.Write(result, 0, result.Length);
             fileStream.Close();
         }
