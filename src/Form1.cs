@@ -15,7 +15,7 @@ namespace Print1
     public partial class Form1 : Form
     {
         const int MAX_SOLENOID = 13;    /* textSolenoid00 to textSolenoid12 */
-        const int PJL_DELAY = 333;      /* 333 ms, as RawPrinterHelper waits */
+        const int PJL_DELAY = RawPrinterHelper.PJL_DELAY;   /* wait as RawPrinterHelper does */
 
         string szPrinterName = "";
         bool haveSolenoidValues = false;

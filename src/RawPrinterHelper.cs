@@ -14,7 +14,7 @@ namespace Print1
 	public class RawPrinterHelper
 	{
 		private const int READTIMEOUT = 5;		/* 5 seconds */
-		private const int PJL_DELAY = 333;		/* 333 ms */
+		public const int PJL_DELAY = 333;		/* 333 ms */
 		private const int REG_BINARY = 3;		/* ReqQueryValueEx types */
 		private const string BIDI_ACTION_GET = "Get";
 		private const int PRINTER_ALL_ACCESS = 983052;
